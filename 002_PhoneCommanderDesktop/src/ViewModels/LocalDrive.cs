@@ -7,10 +7,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PhoneCommander.Core;
-using PhoneCommander.Core.Backup;
-using PhoneCommander.Core.Models;
 using PhoneCommander.Desktop.Services;
-using ErrorEventArgs = PhoneCommander.Core.Models.ErrorEventArgs;
 using Timer = System.Timers.Timer;
 
 namespace PhoneCommander.Desktop.ViewModels

@@ -131,9 +131,9 @@ public partial class MainWindow : Window
                 FontSize = 11d,
                 Padding = new Thickness(8d, 2d, 8d, 2d)
             };
-            button.Bind(Button.ContentProperty, new Binding("DisplayName"));
+            button.Bind(Button.ContentProperty, new Binding("Name"));
             // Tag carries the drive so Drive_Click can read it from the clicked button.
-            button.Bind(Button.TagProperty, new Binding("Drive"));
+            button.Bind(Button.TagProperty, new Binding("Path"));
             button.Click += Drive_Click;
             return button;
         });

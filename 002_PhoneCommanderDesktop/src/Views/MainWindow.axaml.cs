@@ -24,6 +24,10 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        LocalList.ItemTemplate = CreatePaneEntryTemplate();
+        DeviceList.ItemTemplate = CreatePaneEntryTemplate();
+        DriveButtons.ItemsPanel = CreateDriveItemsPanel();
+        DriveButtons.ItemTemplate = CreateDriveButtonTemplate();
         Loaded += OnLoaded;
         KeyDown += OnKeyDown;
         BuildLanguageMenu();
