@@ -158,5 +158,10 @@ public class MainWindowTests
         pane.DeleteEntry(pane.Entries.Single(e => e.Name == "notes.txt"));
         Assert.False(Directory.Exists(Path.Combine(pc, "Photos")));
         Assert.True(Assert.Single(pane.Entries).IsParent);
+
+        // ".." at a drive root goes back to the drive list.
+        pane.GoToDrive(Path.GetPathRoot(pc)!);
+        pane.Open(pane.Entries[0]);
+        Assert.Equal(string.Empty, pane.CurrentPath);
     }
 }

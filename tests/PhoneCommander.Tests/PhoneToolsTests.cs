@@ -6,13 +6,6 @@ namespace PhoneCommander.Tests;
 
 public class PhoneToolsTests
 {
-    private static async Task<WpdDeviceProvider> ConnectedAsync()
-    {
-        var provider = new WpdDeviceProvider();
-        Assert.True(await provider.ConnectAsync());
-        return provider;
-    }
-
     [Fact]
     public async Task Scan_lists_files_largest_first_with_kind_totals_and_deletes_a_selection()
     {
@@ -20,7 +13,7 @@ public class PhoneToolsTests
         phone.Write("DCIM/small.jpg", "12");
         phone.Write("DCIM/big.jpg", "1234567890");
         phone.Write("Movies/clip.mp4", "12345");
-        var vm = new ScanViewModel(await ConnectedAsync());
+        var vm = new ScanViewModel(await TestPhone.ConnectAsync());
 
         await vm.ScanAsync();
 
@@ -42,7 +35,7 @@ public class PhoneToolsTests
         phone.Write("DCIM/a.jpg", "same bytes");
         phone.Write("Backup/a.jpg", "same bytes");
         phone.Write("other.jpg", "diff bytes");
-        var vm = new DuplicatesViewModel(await ConnectedAsync());
+        var vm = new DuplicatesViewModel(await TestPhone.ConnectAsync());
 
         await vm.FindAsync();
 

@@ -14,15 +14,19 @@ public static class TestSetup
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<PhoneCommander.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>Every folder a test makes lies under this one, removed when the run ends.</summary>
+    private static readonly string Root = Directory.CreateTempSubdirectory("pc-tests").FullName;
+
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("pc-settings").FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
         Environment.SetEnvironmentVariable("PHONECOMMANDER_DISCOVERY_ADDRESS", "127.0.0.1");
         Environment.SetEnvironmentVariable("PHONECOMMANDER_WPD_DEVICES", null);
     }
 
-    public static string NewFolder() => Directory.CreateTempSubdirectory("pc-test").FullName;
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
     public static string Write(string folder, string relative, string content)
     {
@@ -47,6 +51,13 @@ public sealed class TestPhone : IDisposable
     public string Storage { get; }
 
     public string Write(string relative, string content) => TestSetup.Write(Storage, relative, content);
+
+    public static async Task<PhoneCommander.Devices.Wpd.WpdDeviceProvider> ConnectAsync()
+    {
+        var provider = new PhoneCommander.Devices.Wpd.WpdDeviceProvider();
+        Assert.True(await provider.ConnectAsync());
+        return provider;
+    }
 
     public void Dispose()
     {

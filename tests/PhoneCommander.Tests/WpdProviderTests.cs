@@ -6,13 +6,6 @@ namespace PhoneCommander.Tests;
 
 public class WpdProviderTests
 {
-    private static async Task<WpdDeviceProvider> ConnectAsync()
-    {
-        var provider = new WpdDeviceProvider();
-        Assert.True(await provider.ConnectAsync());
-        return provider;
-    }
-
     [Fact]
     public async Task Scanner_returns_every_file_under_nested_folders_with_counts()
     {
@@ -21,7 +14,7 @@ public class WpdProviderTests
         phone.Write("DCIM/Camera/b.jpg", "123");
         phone.Write("DCIM/Camera/Old/c.mp4", "1234567");
         File.WriteAllText(Path.Combine(phone.Storage, "device.properties"), "Model=X");
-        var provider = await ConnectAsync();
+        var provider = await TestPhone.ConnectAsync();
         var reports = new List<ScanProgress>();
 
         var files = await DeviceScanner.ScanFilesAsync(provider, null, new SyncProgress<ScanProgress>(reports.Add), default);
@@ -39,7 +32,7 @@ public class WpdProviderTests
         phone.Write("Backup/a copy.jpg", "same content");
         phone.Write("other.jpg", "diff content");
         phone.Write("small.txt", "x");
-        var provider = await ConnectAsync();
+        var provider = await TestPhone.ConnectAsync();
         var files = await DeviceScanner.ScanFilesAsync(provider, null, null, default);
         var reports = new List<(int Done, int Total, string Name)>();
 
@@ -58,7 +51,7 @@ public class WpdProviderTests
         using var phone = new TestPhone("Pixel 8");
         File.WriteAllText(Path.Combine(phone.Storage, "device.properties"),
             "Model=Pixel 8 Pro\nSerialNumber=SN1\nFirmwareVersion=14\nPowerLevel=76\nPowerSource=AC\n");
-        var provider = await ConnectAsync();
+        var provider = await TestPhone.ConnectAsync();
 
         var info = await provider.GetInfoAsync();
 
@@ -89,7 +82,7 @@ public class WpdProviderTests
     {
         using var phone = new TestPhone();
         phone.Write("Download/keep.txt", "k");
-        var provider = await ConnectAsync();
+        var provider = await TestPhone.ConnectAsync();
         var progress = new List<long>();
 
         await provider.UploadAsync(new MemoryStream(new byte[100_000]), "Download", "new.bin", new SyncProgress<long>(progress.Add));
@@ -108,7 +101,7 @@ public class WpdProviderTests
     {
         using var phone = new TestPhone();
         phone.Write("DCIM/Camera/x.txt", "hello");
-        var provider = await ConnectAsync();
+        var provider = await TestPhone.ConnectAsync();
 
         await using var stream = await provider.OpenReadAsync(new DeviceItem { Name = "x.txt", Path = "DCIM/Camera/x.txt" });
 

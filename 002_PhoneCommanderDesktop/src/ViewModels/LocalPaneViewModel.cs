@@ -118,7 +118,7 @@ public partial class LocalPaneViewModel : ViewModelBase
         if (string.IsNullOrEmpty(CurrentPath)) return; // gyökérnél nem megyünk feljebb
         // Trimming the separator makes "C:\a\b\" give parent "C:\a"; a drive root like "C:\" has
         // no parent, which leads back to the drive list.
-        var parent = Directory.GetParent(CurrentPath.TrimEnd(Path.DirectorySeparatorChar));
+        var parent = Directory.GetParent(Path.TrimEndingDirectorySeparator(CurrentPath));
         if (parent == null) { LoadRoot(); return; }
         Load(parent.FullName);
     }

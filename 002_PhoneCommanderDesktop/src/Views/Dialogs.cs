@@ -639,7 +639,7 @@ internal static class Dialogs
             {
                 // Trailing separators are trimmed first, so that a path like "D:\Photos\" yields
                 // "D:\" as its parent rather than "D:\Photos".
-                DirectoryInfo? parent = Directory.GetParent(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                DirectoryInfo? parent = Directory.GetParent(Path.TrimEndingDirectorySeparator(dir));
                 // ".." always comes first. A null parent (at a root) leads back to the drive list
                 // when double-tapped.
                 items.Add(new FolderNode("..", parent?.FullName, IsUp: true));
