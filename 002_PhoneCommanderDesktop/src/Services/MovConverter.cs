@@ -18,7 +18,6 @@ public static class MovConverter
         var psi = new ProcessStartInfo("ffmpeg")
         {
             RedirectStandardError = true,
-            RedirectStandardOutput = true,
             UseShellExecute = false,
             CreateNoWindow = true
         };
@@ -37,7 +36,6 @@ public static class MovConverter
 
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("ffmpeg did not start.");
         var errors = process.StandardError.ReadToEndAsync(CancellationToken.None);
-        _ = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
         try
         {
             await process.WaitForExitAsync(ct);
