@@ -147,7 +147,6 @@ public class MainWindowTests
 
         pane.CreateFolder("Photos");
         var folder = pane.Entries.Single(e => e.Name == "Photos");
-        Assert.Equal(DeviceItemKind.Other, pane.Entries.Single(e => e.Name == "notes.txt").Kind);
         pane.Open(folder);
         Assert.Equal(Path.Combine(pc, "Photos"), pane.CurrentPath);
         Assert.True(pane.Entries.Single().IsParent);

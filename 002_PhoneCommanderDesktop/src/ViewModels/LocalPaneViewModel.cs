@@ -188,6 +188,6 @@ public partial class LocalPaneViewModel : ViewModelBase
                 => DeviceItemKind.Photo,
             ".mp4" or ".mov" or ".m4v" or ".avi" or ".mkv" or ".hevc"
                 => DeviceItemKind.Video,
-            _ => DeviceItemKind.Other
+            _ => DeviceItemKind.Music
         };
 }
