@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PhoneCommander.Core.Devices;
@@ -162,5 +163,34 @@ public class MainWindowTests
         pane.GoToDrive(Path.GetPathRoot(pc)!);
         pane.Open(pane.Entries[0]);
         Assert.Equal(string.Empty, pane.CurrentPath);
+    }
+
+    [AvaloniaFact]
+    public async Task The_conversion_dialog_browses_a_drive_root()
+    {
+        using var phone = new TestPhone();
+        phone.Write("DCIM/a.heic", "heic");
+        var vm = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var deviceList = window.FindControl<ListBox>("DeviceList")!;
+        for (int i = 0; i < 100 && deviceList.ItemCount == 0; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        deviceList.SelectAll();
+        window.GetLogicalDescendants().OfType<MenuItem>().Single(m => (string?)m.Header == Loc.Instance["menu.convHeic"])
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var dialog = window.OwnedWindows.Single();
+        Button Labelled(string text) => dialog.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == text);
+
+        Labelled("▾").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Labelled("/").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal("/", dialog.GetLogicalDescendants().OfType<TextBox>().First().Text);
+        Assert.Contains(dialog.GetLogicalDescendants().OfType<ListBox>().Single().Items, node => node!.ToString()!.Contains("/tmp"));
+        dialog.Close();
+        window.Close();
     }
 }

@@ -113,14 +113,19 @@ public partial class MainWindowViewModel : ViewModelBase
     private async Task AutoReconnectLoopAsync()
     {
         // Only the first pass uses network discovery. Later passes retry saved addresses only.
-        await TryAutoReconnectCompanionAsync(useDiscovery: true);
+        // A pass that throws is dropped, so the loop goes on with the next one.
+        try { await TryAutoReconnectCompanionAsync(useDiscovery: true); } catch { }
         while (true)
         {
             // USB preemption runs before the companion retry, so a cable plugged in during the
             // last 8 seconds wins in the same pass.
             await Task.Delay(8000);
-            await TryPreemptWithUsbAsync();
-            await TryAutoReconnectCompanionAsync(useDiscovery: false);
+            try
+            {
+                await TryPreemptWithUsbAsync();
+                await TryAutoReconnectCompanionAsync(useDiscovery: false);
+            }
+            catch { }
         }
     }
 
@@ -247,6 +252,13 @@ public partial class MainWindowViewModel : ViewModelBase
             _lan = provider;
             await DevicePane.SwitchProviderAsync(provider);
             return true;
+        }
+        catch
+        {
+            // A probe or settings save that throws leaves the session unadopted; it is closed so
+            // the companion's seat is free again.
+            if (_lan != provider) provider.Dispose();
+            throw;
         }
         finally
         {
