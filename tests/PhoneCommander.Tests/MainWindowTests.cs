@@ -21,6 +21,19 @@ public class MainWindowTests
         return vm;
     }
 
+    /// <summary>Shows the main window and waits until its phone pane lists the phone's files.</summary>
+    private static async Task<MainWindow> ShowAsync(MainWindowViewModel vm)
+    {
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        for (int i = 0; i < 100 && vm.DevicePane.Entries.Count == 0; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        return window;
+    }
+
     private static PaneEntry PhoneEntry(MainWindowViewModel vm, string name) => vm.DevicePane.Entries.Single(e => e.Name == name);
 
     [AvaloniaFact]
@@ -29,13 +42,7 @@ public class MainWindowTests
         using var phone = new TestPhone("Pixel 8");
         phone.Write("DCIM/a.jpg", "jpeg");
         var vm = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        for (int i = 0; i < 100 && vm.DevicePane.Entries.Count == 0; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
+        var window = await ShowAsync(vm);
 
         Assert.Equal("Pixel 8", vm.DevicePane.Title);
         Assert.Equal("a.jpg", Assert.Single(window.FindControl<ListBox>("DeviceList")!.Items.Cast<PaneEntry>()).Name);
@@ -170,16 +177,8 @@ public class MainWindowTests
     {
         using var phone = new TestPhone();
         phone.Write("DCIM/a.heic", "heic");
-        var vm = new MainWindowViewModel();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        var deviceList = window.FindControl<ListBox>("DeviceList")!;
-        for (int i = 0; i < 100 && deviceList.ItemCount == 0; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        deviceList.SelectAll();
+        var window = await ShowAsync(new MainWindowViewModel());
+        window.FindControl<ListBox>("DeviceList")!.SelectAll();
         window.GetLogicalDescendants().OfType<MenuItem>().Single(m => (string?)m.Header == Loc.Instance["menu.convHeic"])
             .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         var dialog = window.OwnedWindows.Single();
