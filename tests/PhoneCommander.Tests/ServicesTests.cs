@@ -142,8 +142,9 @@ public class ServicesTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "PhoneCommander.sln"))) root = Path.GetDirectoryName(root)!;
-        var desktop = Path.Combine(root, "002_PhoneCommanderDesktop");
-        var keys = Directory.EnumerateFiles(Path.Combine(desktop, "src"), "*.*", SearchOption.AllDirectories)
+        var desktop = Path.Combine(root, "src", "PhoneCommander.Desktop");
+        var keys = new[] { "Localization", "Services", "ViewModels", "Views" }
+            .SelectMany(folder => Directory.EnumerateFiles(Path.Combine(desktop, folder)))
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"(?:Loc\.Instance\[|\.F\()""([\w.]+)""|\[([\w]+\.[\w.]+)\], Source")
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value))
             .Where(k => !k.EndsWith('.'))
