@@ -22,7 +22,7 @@ internal static class NetworkDialogs
     /// </summary>
     private sealed record Row(string Id, string Name, string Host, int Port, bool Online, bool Paired)
     {
-        public string Line2 => $"{Host}:{Port}";
+        public string Address => $"{Host}:{Port}";
         /// <summary>
         /// Paired devices show "paired  ·  online/offline"; unpaired ones show only the online
         /// state, so the separator appears only with the paired badge.
@@ -42,21 +42,21 @@ internal static class NetworkDialogs
         // all start one.
         bool scanning = false;
         var rescan = new Button { Content = Loc.Instance["comp.rescan"] };
-        var status = new TextBlock { Opacity = .8, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 18 };
+        var status = new TextBlock { Opacity = .8, FontSize = 12, TextWrapping = TextWrapping.Wrap, MinHeight = 18 };
         var list = new ListBox
         {
             MaxHeight = 220, MinHeight = 90, SelectionMode = SelectionMode.Single,
             ItemTemplate = new FuncDataTemplate<Row>((row, _) =>
             {
                 var dock = new DockPanel { Margin = new Thickness(2, 2) };
-                var meta = new TextBlock { Text = row.Badges, Opacity = .6, FontSize = 11, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
-                dock.Children.Add(Docked(meta, Avalonia.Controls.Dock.Right));
+                var meta = new TextBlock { Text = row.Badges, Opacity = .6, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
+                dock.Children.Add(Docked(meta, Dock.Right));
                 dock.Children.Add(new StackPanel
                 {
                     Children =
                     {
                         new TextBlock { Text = row.Name, FontWeight = FontWeight.SemiBold },
-                        new TextBlock { Text = row.Line2, Opacity = .7, FontSize = 11 }
+                        new TextBlock { Text = row.Address, Opacity = .7, FontSize = 11 }
                     }
                 });
                 return dock;
@@ -64,7 +64,7 @@ internal static class NetworkDialogs
         };
         var connect = new Button { Content = Loc.Instance["comp.connect"], FontWeight = FontWeight.SemiBold };
         var forget = new Button { Content = Loc.Instance["comp.forget"] };
-        var tools = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8,
+        var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
             Children =
             {
                 rescan,
@@ -74,10 +74,10 @@ internal static class NetworkDialogs
         };
         var ipBox = new TextBox { PlaceholderText = "192.168.1.23", MinWidth = 170 };
         var connectIp = new Button { Content = Loc.Instance["comp.connectIp"] };
-        var ipRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8,
+        var ipRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
             Children =
             {
-                new TextBlock { Text = Loc.Instance["comp.byIp"], VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                new TextBlock { Text = Loc.Instance["comp.byIp"], VerticalAlignment = VerticalAlignment.Center },
                 ipBox,
                 connectIp
             }
@@ -86,22 +86,22 @@ internal static class NetworkDialogs
         var cancel = new Button { Content = Loc.Instance["btn.close"], IsCancel = true };
         var buttons = new DockPanel { Children=
         {
-            Docked(cancel, Avalonia.Controls.Dock.Right),
-            new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Children={ useUsb } }
+            Docked(cancel, Dock.Right),
+            new StackPanel { Orientation = Orientation.Horizontal, Children={ useUsb } }
         } };
 
-        var c = new StackPanel { Margin = new Thickness(18), Spacing = 10 };
-        c.Children.Add(new TextBlock { Text = Loc.Instance["comp.intro"], TextWrapping = Avalonia.Media.TextWrapping.Wrap, Opacity = .85 });
-        c.Children.Add(new TextBlock { Text = Loc.Instance["comp.found"], FontWeight = FontWeight.SemiBold });
-        c.Children.Add(list);
-        c.Children.Add(tools);
-        c.Children.Add(ipRow);
-        c.Children.Add(status);
-        c.Children.Add(buttons);
+        var panel = new StackPanel { Margin = new Thickness(18), Spacing = 10 };
+        panel.Children.Add(new TextBlock { Text = Loc.Instance["comp.intro"], TextWrapping = TextWrapping.Wrap, Opacity = .85 });
+        panel.Children.Add(new TextBlock { Text = Loc.Instance["comp.found"], FontWeight = FontWeight.SemiBold });
+        panel.Children.Add(list);
+        panel.Children.Add(tools);
+        panel.Children.Add(ipRow);
+        panel.Children.Add(status);
+        panel.Children.Add(buttons);
 
         var dialog = new Window
         {
-            Title = Loc.Instance["comp.title"], Content = c, Width = 520,
+            Title = Loc.Instance["comp.title"], Content = panel, Width = 520,
             SizeToContent = SizeToContent.Height, CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, Icon = owner.Icon
         };
@@ -203,13 +203,13 @@ internal static class NetworkDialogs
         {
             var text = ipBox.Text?.Trim();
             if (string.IsNullOrEmpty(text)) return;
-            var hp = text;
+            var host = text;
             var port = 47633;
             // LastIndexOf plus colon > 0 means a leading colon is not split. If the text after the
             // last colon is not a number, the whole text is used as host with the default port.
             var colon = text.LastIndexOf(':');
-            if (colon > 0 && int.TryParse(text[(colon + 1)..], out var p)) { hp = text[..colon]; port = p; }
-            await PairAndCloseAsync(hp, port);
+            if (colon > 0 && int.TryParse(text[(colon + 1)..], out var p)) { host = text[..colon]; port = p; }
+            await PairAndCloseAsync(host, port);
         };
         forget.Click += async (_, _) =>
         {
@@ -237,16 +237,16 @@ internal static class NetworkDialogs
     /// </summary>
     public static async Task RemoteAccessAsync(Window owner)
     {
-        var tls = new Button { Content = Loc.Instance["btn.close"], MinWidth = 90, IsDefault = true, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
+        var close = new Button { Content = Loc.Instance["btn.close"], MinWidth = 90, IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right, HorizontalContentAlignment = HorizontalAlignment.Center };
         var credentials = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             RowDefinitions = new RowDefinitions("Auto,Auto"),
             Margin = new Thickness(0, 4),
         };
-        var relayLabel = new TextBlock { Text = Loc.Instance["remote.relay"], VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 6) };
+        var relayLabel = new TextBlock { Text = Loc.Instance["remote.relay"], VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 6) };
         var relayBox = new TextBox { PlaceholderText = "relay.example", IsEnabled = false, Margin = new Thickness(0, 0, 0, 6) };
-        var codeLabel = new TextBlock { Text = Loc.Instance["remote.code"], VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
+        var codeLabel = new TextBlock { Text = Loc.Instance["remote.code"], VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
         var codeBox = new TextBox { PlaceholderText = "••••••", IsEnabled = false };
         Grid.SetRow(relayLabel, 0); Grid.SetColumn(relayLabel, 0);
         Grid.SetRow(relayBox, 0); Grid.SetColumn(relayBox, 1);
@@ -259,18 +259,18 @@ internal static class NetworkDialogs
         var badge = new Border
         {
             Child = new TextBlock { Text = Loc.Instance["remote.soon"], FontSize = 12, FontWeight = FontWeight.SemiBold },
-            Padding = new Thickness(8, 3), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
-            Background = new SolidColorBrush(Avalonia.Media.Color.FromArgb(40, 230, 90, 40), 1), CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(8, 3), HorizontalAlignment = HorizontalAlignment.Left,
+            Background = new SolidColorBrush(Color.FromArgb(40, 230, 90, 40), 1), CornerRadius = new CornerRadius(4),
         };
-        var c = new StackPanel { Margin = new Thickness(18), Spacing = 12 };
-        c.Children.Add(badge);
-        c.Children.Add(new TextBlock { Text = Loc.Instance["remote.desc"], TextWrapping = Avalonia.Media.TextWrapping.Wrap });
-        c.Children.Add(credentials);
-        c.Children.Add(tls);
+        var panel = new StackPanel { Margin = new Thickness(18), Spacing = 12 };
+        panel.Children.Add(badge);
+        panel.Children.Add(new TextBlock { Text = Loc.Instance["remote.desc"], TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(credentials);
+        panel.Children.Add(close);
 
-        var dialog = new Window { Title = Loc.Instance["remote.title"], Content = c, Width = 460, SizeToContent = SizeToContent.Height,
+        var dialog = new Window { Title = Loc.Instance["remote.title"], Content = panel, Width = 460, SizeToContent = SizeToContent.Height,
             CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Icon = owner.Icon };
-        tls.Click += (_, _) => dialog.Close();
+        close.Click += (_, _) => dialog.Close();
         await dialog.ShowDialog(owner);
     }
 
@@ -278,7 +278,7 @@ internal static class NetworkDialogs
     /// Sets the attached Dock property and returns the same control so it can be used inline in
     /// collection initializers.
     /// </summary>
-    private static Control Docked(Control control, Avalonia.Controls.Dock dock)
+    private static Control Docked(Control control, Dock dock)
     {
         DockPanel.SetDock(control, dock);
         return control;
