@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -316,15 +317,13 @@ internal static class Dialogs
     /// </summary>
     public static async Task<HeicConvertOptions?> HeicOptionsAsync(
         Window owner,
-        System.Collections.Generic.IReadOnlyList<string> fileNames,
+        IReadOnlyList<string> fileNames,
         string defaultFolder,
-        System.Collections.Generic.IReadOnlyList<string> recentFolders)
+        IReadOnlyList<string> recentFolders)
     {
         var tcs = new TaskCompletionSource<HeicConvertOptions?>();
 
-        var folderRow = BuildFolderRow(defaultFolder, recentFolders);
-        Control folderControl = folderRow.Control;
-        var folderBox = folderRow.Box;
+        var (folderControl, folderBox) = BuildFolderRow(defaultFolder, recentFolders);
 
         // Index order matters: the OK handler maps index 1 to PNG and anything else to JPEG.
         var format = new ComboBox
@@ -351,7 +350,7 @@ internal static class Dialogs
             Margin = new Thickness(18),
             Spacing = 8
         };
-        panel.Children.Add(new TextBlock { Text = Loc.Instance["conv.files"], FontWeight = Avalonia.Media.FontWeight.SemiBold });
+        panel.Children.Add(new TextBlock { Text = Loc.Instance["conv.files"], FontWeight = FontWeight.SemiBold });
         panel.Children.Add(BuildFileList(fileNames));
         panel.Children.Add(new TextBlock { Text = Loc.Instance["conv.dest"] });
         panel.Children.Add(folderControl);
@@ -388,16 +387,14 @@ internal static class Dialogs
     /// </summary>
     public static async Task<MovConvertOptions?> MovOptionsAsync(
         Window owner,
-        System.Collections.Generic.IReadOnlyList<string> fileNames,
+        IReadOnlyList<string> fileNames,
         string defaultFolder,
-        System.Collections.Generic.IReadOnlyList<string> recentFolders,
+        IReadOnlyList<string> recentFolders,
         bool isPro)
     {
         var tcs = new TaskCompletionSource<MovConvertOptions?>();
 
-        var folderRow = BuildFolderRow(defaultFolder, recentFolders);
-        Control folderControl = folderRow.Control;
-        var folderBox = folderRow.Box;
+        var (folderControl, folderBox) = BuildFolderRow(defaultFolder, recentFolders);
 
         var bitrate = new ComboBox
         {
@@ -442,7 +439,7 @@ internal static class Dialogs
             Margin = new Thickness(18),
             Spacing = 8
         };
-        panel.Children.Add(new TextBlock { Text = Loc.Instance["conv.files"], FontWeight = Avalonia.Media.FontWeight.SemiBold });
+        panel.Children.Add(new TextBlock { Text = Loc.Instance["conv.files"], FontWeight = FontWeight.SemiBold });
         panel.Children.Add(BuildFileList(fileNames));
         panel.Children.Add(new TextBlock { Text = Loc.Instance["conv.dest"] });
         panel.Children.Add(folderControl);
@@ -455,7 +452,7 @@ internal static class Dialogs
             panel.Children.Add(new TextBlock
             {
                 Text = Loc.Instance["conv.freeLimit"],
-                Foreground = Avalonia.Media.Brushes.OrangeRed,
+                Foreground = Brushes.OrangeRed,
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap
             });
@@ -513,11 +510,11 @@ internal static class Dialogs
         return w;
     }
 
-    private static Control BuildFileList(System.Collections.Generic.IReadOnlyList<string> fileNames)
+    private static Control BuildFileList(IReadOnlyList<string> fileNames)
     {
         // Selected files shown as a bordered, scrollable list (long photo sets
         // would otherwise stretch the dialog vertically).
-        var list = new Border
+        return new Border
         {
             BorderBrush = Brushes.Gray,
             BorderThickness = new Thickness(1),
@@ -534,14 +531,13 @@ internal static class Dialogs
                 }
             }
         };
-        return list;
     }
 
     /// <summary>
     /// Editable folder path with a "▾" button that reveals an inline folder browser
     /// underneath.  Also returns the box so callers can read the chosen path.
     /// </summary>
-    private static (Control Control, TextBox Box) BuildFolderRow(string defaultFolder, System.Collections.Generic.IReadOnlyList<string> recentFolders)
+    private static (Control Control, TextBox Box) BuildFolderRow(string defaultFolder, IReadOnlyList<string> recentFolders)
     {
         // The box is the single source of the chosen path. Both typing and the browser write to
         // it, and callers read it on OK.
@@ -563,7 +559,7 @@ internal static class Dialogs
             }
         };
 
-        var inputRow = new Grid { ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions("*,Auto") };
+        var inputRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         Grid.SetColumn(box, 0);
         Grid.SetColumn(drop, 1);
         inputRow.Children.Add(box);
@@ -579,7 +575,7 @@ internal static class Dialogs
     /// Inline folder browser: drive list + ".." entry + a ListBox of subfolders.
     /// Returns the control and a rebuild action (drops into the target folder).
     /// </summary>
-    private static (Control Control, Action<string> Rebuild) BuildFolderBrowser(TextBox box, System.Collections.Generic.IReadOnlyList<string> recentFolders)
+    private static (Control Control, Action<string> Rebuild) BuildFolderBrowser(TextBox box, IReadOnlyList<string> recentFolders)
     {
         var list = new ListBox
         {
@@ -622,7 +618,7 @@ internal static class Dialogs
             // Navigating into a folder also makes it the chosen destination.
             if (dir is not null) box.Text = dir;
 
-            var items = new System.Collections.Generic.List<FolderNode>();
+            var items = new List<FolderNode>();
             if (dir is null)
             {
                 // Drives that are not ready are left out, for example an empty card reader, since
