@@ -83,7 +83,7 @@ public partial class MainWindow : Window
     private void DeviceList_GotFocus(object? sender, RoutedEventArgs e) => _activeIsDevice = true;
     private void LocalList_GotFocus(object? sender, RoutedEventArgs e) => _activeIsDevice = false;
 
-    private void LocalList_DoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
+    private void LocalList_DoubleTapped(object? sender, TappedEventArgs e)
     {
         if (DataContext is MainWindowViewModel vm && sender is ListBox lb && lb.SelectedItem is PaneEntry entry)
             vm.LocalPane.Open(entry);
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
     private void InvertSelection_Click(object? sender, RoutedEventArgs e)
     {
         var list = _activeIsDevice ? DeviceList : LocalList;
-        if (list.ItemsSource is not System.Collections.IEnumerable all || list.SelectedItems is null) return;
+        if (list.ItemsSource is not IEnumerable all || list.SelectedItems is null) return;
 
         // Both the items and the current selection are snapshotted before clearing, because
         // clearing changes SelectedItems while it is read.
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
         ((_activeIsDevice ? DeviceList : LocalList).SelectedItems?.Cast<PaneEntry>().ToList() ?? new List<PaneEntry>(),
         _activeIsDevice);
 
-    private async System.Threading.Tasks.Task CopyAsync()
+    private async Task CopyAsync()
     {
         if (DataContext is not MainWindowViewModel vm) return;
 
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(err)) await ShowError(err);
     }
 
-    private async System.Threading.Tasks.Task UploadSelectionAsync(MainWindowViewModel vm)
+    private async Task UploadSelectionAsync(MainWindowViewModel vm)
     {
         var selection = LocalList.SelectedItems?.Cast<PaneEntry>().ToList() ?? new List<PaneEntry>();
         var files = selection.Where(x => !x.IsDirectory && !x.IsParent).ToList();
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Move always runs from the device to the local pane, regardless of which pane is active.
     /// </summary>
-    private async System.Threading.Tasks.Task MoveAsync()
+    private async Task MoveAsync()
     {
         if (DataContext is not MainWindowViewModel vm) return;
 
