@@ -99,7 +99,7 @@ public partial class DuplicatesViewModel : ViewModelBase
         if (toDelete.Count == 0) { Status = Loc.Instance["dp.nothing"]; return; }
 
         IsBusy = true;
-        var progress = new Progress<string>(s => Status = s);
+        IProgress<string> progress = new Progress<string>(s => Status = s);
         try
         {
             // Deletion runs sequentially on a worker thread; the first failing delete stops the
@@ -110,7 +110,7 @@ public partial class DuplicatesViewModel : ViewModelBase
                 foreach (var d in toDelete)
                 {
                     i++;
-                    ((IProgress<string>)progress).Report(Loc.Instance.F("st.delProg", i, toDelete.Count, d.Name));
+                    progress.Report(Loc.Instance.F("st.delProg", i, toDelete.Count, d.Name));
                     await _provider.DeleteAsync(d.Item);
                 }
             });

@@ -17,8 +17,8 @@ public partial class MainWindowViewModel : ViewModelBase
     public DevicePaneViewModel DevicePane { get; }
 
     public PhoneCommander.Core.Devices.IDeviceProvider DefaultProvider { get; }
-    public PhoneCommander.Desktop.Services.AppSettings Settings { get; } =
-        PhoneCommander.Desktop.Services.AppSettings.Load();
+    public AppSettings Settings { get; } =
+        AppSettings.Load();
 
     [ObservableProperty] private string _statusMessage = string.Empty;
     [ObservableProperty] private string _convertStatus = string.Empty;
@@ -346,7 +346,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             TryDelete(currentDest);
             ConvertStatus = string.Empty;
-            return Loc.Instance.F("st.convErr", new object[] { ex.Message });
+            return Loc.Instance.F("st.convErr", ex.Message);
         }
         finally
         {
@@ -393,7 +393,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return Loc.Instance["conv.badDest"];
 
         // Free tier: only the first 5 seconds of each video are converted.
-        int? maxSeconds = IsPro ? (int?)null : 5;
+        int? maxSeconds = IsPro ? null : 5;
         // Any codec other than H265 uses libx264.
         string codec = opts.Codec == VideoCodec.H265 ? "libx265" : "libx264";
         IsBusy = true;
@@ -446,7 +446,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             TryDelete(currentDest);
             ConvertStatus = string.Empty;
-            return Loc.Instance.F("st.movErr", new object[] { ex.Message });
+            return Loc.Instance.F("st.movErr", ex.Message);
         }
         finally
         {
@@ -501,7 +501,7 @@ public partial class MainWindowViewModel : ViewModelBase
         catch (Exception ex)
         {
             TryDelete(current);
-            return Loc.Instance.F("st.copyErr", new object[] { ex.Message });
+            return Loc.Instance.F("st.copyErr", ex.Message);
         }
         finally
         {
@@ -567,7 +567,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            return Loc.Instance.F("st.upErr", new object[] { ex.Message });
+            return Loc.Instance.F("st.upErr", ex.Message);
         }
         finally
         {
@@ -672,7 +672,7 @@ public partial class MainWindowViewModel : ViewModelBase
         catch (Exception ex)
         {
             TryDelete(current);
-            return Loc.Instance.F("st.moveErr", new object[] { ex.Message });
+            return Loc.Instance.F("st.moveErr", ex.Message);
         }
         finally
         {
@@ -693,7 +693,7 @@ public partial class MainWindowViewModel : ViewModelBase
         IsBusy = true;
         // Progress<T> captures the synchronization context at construction, so reports from the
         // worker below update StatusMessage on the creating thread.
-        var progress = new Progress<string>(s => StatusMessage = s);
+        IProgress<string> progress = new Progress<string>(s => StatusMessage = s);
         try
         {
             // There is no cancellation here. The first failing delete stops the rest, files
@@ -704,7 +704,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 foreach (PaneEntry file in files)
                 {
                     i++;
-                    ((IProgress<string>)progress).Report(Loc.Instance.F("st.delProg", i, files.Count, file.Name));
+                    progress.Report(Loc.Instance.F("st.delProg", i, files.Count, file.Name));
                     await DevicePane.DeleteAsync(file);
                 }
             });
@@ -713,7 +713,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            return Loc.Instance.F("st.delErr", new object[] { ex.Message });
+            return Loc.Instance.F("st.delErr", ex.Message);
         }
         finally
         {
