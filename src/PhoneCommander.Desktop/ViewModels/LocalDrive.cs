@@ -1,15 +1,3 @@
-using System.IO;
-using System.Threading;
-using System.Timers;
-using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using PhoneCommander.Core;
-using PhoneCommander.Desktop.Services;
-using Timer = System.Timers.Timer;
-
 namespace PhoneCommander.Desktop.ViewModels
 {
     /// <summary>
