@@ -24,16 +24,16 @@ public partial class MainWindow : Window
 
         var icon = new Panel
         {
-            Width = 24d,
-            Height = 24d
+            Width = 24,
+            Height = 24
         };
         Grid.SetColumn(icon, 0);
 
         var glyph = new Path
         {
             Stretch = Stretch.Uniform,
-            Width = 16d,
-            Height = 16d,
+            Width = 16,
+            Height = 16,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -46,8 +46,8 @@ public partial class MainWindow : Window
         var iconImage = new Image
         {
             Stretch = Stretch.Uniform,
-            Width = 20d,
-            Height = 20d
+            Width = 20,
+            Height = 20
         };
         iconImage.Bind(Image.SourceProperty, new Binding("IconImage"));
         // Children of the icon panel overlap in one cell and later ones draw on top, so a
@@ -57,8 +57,8 @@ public partial class MainWindow : Window
         var thumbnail = new Image
         {
             Stretch = Stretch.UniformToFill,
-            Width = 24d,
-            Height = 24d
+            Width = 24,
+            Height = 24
         };
         thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail"));
         icon.Children.Add(thumbnail);
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         {
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            Margin = new Thickness(4d, 0d, 0d, 0d)
+            Margin = new Thickness(4, 0, 0, 0)
         };
         Grid.SetColumn(name, 1);
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
@@ -79,8 +79,8 @@ public partial class MainWindow : Window
         {
             VerticalAlignment = VerticalAlignment.Center,
             Opacity = 0.75,
-            FontSize = 11d,
-            Margin = new Thickness(8d, 0d, 0d, 0d),
+            FontSize = 11,
+            Margin = new Thickness(8, 0, 0, 0),
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(kind, 2);
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Opacity = 0.7,
             TextAlignment = TextAlignment.Right,
-            Margin = new Thickness(0d, 0d, 8d, 0d)
+            Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(size, 3);
         size.Bind(TextBlock.TextProperty, new Binding("SizeText"));
@@ -102,9 +102,9 @@ public partial class MainWindow : Window
         {
             VerticalAlignment = VerticalAlignment.Center,
             Opacity = 0.6,
-            FontSize = 11d,
+            FontSize = 11,
             TextAlignment = TextAlignment.Right,
-            Margin = new Thickness(0d, 0d, 4d, 0d)
+            Margin = new Thickness(0, 0, 4, 0)
         };
         Grid.SetColumn(modified, 4);
         modified.Bind(TextBlock.TextProperty, new Binding("ModifiedText"));
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
         => new FuncTemplate<Panel?>(() => new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 4d
+            Spacing = 4
         });
 
     /// <summary>
@@ -128,8 +128,8 @@ public partial class MainWindow : Window
         {
             var button = new Button
             {
-                FontSize = 11d,
-                Padding = new Thickness(8d, 2d, 8d, 2d)
+                FontSize = 11,
+                Padding = new Thickness(8, 2, 8, 2)
             };
             button.Bind(Button.ContentProperty, new Binding("Name"));
             // Tag carries the drive so Drive_Click can read it from the clicked button.
