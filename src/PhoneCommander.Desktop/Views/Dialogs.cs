@@ -476,8 +476,8 @@ internal static class Dialogs
                 3 => "5M",
                 _ => null
             };
-            var c = codec.SelectedIndex == 1 ? VideoCodec.H265 : VideoCodec.H264;
-            tcs.TrySetResult(new MovConvertOptions(folder, br, c));
+            var videoCodec = codec.SelectedIndex == 1 ? VideoCodec.H265 : VideoCodec.H264;
+            tcs.TrySetResult(new MovConvertOptions(folder, br, videoCodec));
             dialog.Close();
         };
         cancel.Click += (_, _) =>
